@@ -853,7 +853,9 @@ namespace CommandQueueAutoPickup
                         LogStatus("scanner active — looking for essences in range");
                         try
                         {
-                            LogInfo("queue bridge → " + s_bridgeDescription + " | queues now: " + QueueSummary(SnapshotQueues(GetLiveMainQueues())));
+                            // The queues are read first, so the description names the bridge they resolved.
+                            string queuesNow = QueueSummary(SnapshotQueues(GetLiveMainQueues()));
+                            LogInfo("queue bridge → " + s_bridgeDescription + " | queues now: " + queuesNow);
                         }
                         catch (Exception ex)
                         {
