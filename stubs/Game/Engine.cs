@@ -116,8 +116,6 @@ namespace UnityEngine
         public bool activeInHierarchy { get { return activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy); } }
         public GameObject gameObject { get { return this; } }
 
-        public void SetActive(bool value) { activeSelf = value; }
-
         // Takes this hierarchy out of the scene: a prefab that finds never return.
         internal GameObject AsPrefab()
         {
@@ -200,7 +198,6 @@ namespace UnityEngine
         private Transform _parent;
 
         public Vector3 position { get; set; }
-        public int childCount { get { return children.Count; } }
         public Transform parent { get { return _parent; } set { SetParent(value); } }
 
         public void SetParent(Transform newParent)
@@ -209,8 +206,6 @@ namespace UnityEngine
             _parent = newParent;
             newParent?.children.Add(this);
         }
-
-        public Transform GetChild(int index) { return children[index]; }
 
         public IEnumerator GetEnumerator() { return children.ToList().GetEnumerator(); }
     }
@@ -223,10 +218,7 @@ namespace UnityEngine
         public Vector2 sizeDelta;
     }
 
-    public class Behaviour : Component
-    {
-        public bool enabled = true;
-    }
+    public class Behaviour : Component { }
 
     public class MonoBehaviour : Behaviour
     {
@@ -315,7 +307,6 @@ namespace UnityEngine
     {
         public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-        public static Vector3 zero { get { return new Vector3(0f, 0f, 0f); } }
 
         public static float Distance(Vector3 a, Vector3 b)
         {
@@ -330,8 +321,8 @@ namespace UnityEngine
 
     public struct Color
     {
-        public float r, g, b, a;
-        public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
+        public float r, g, b;
+        public Color(float r, float g, float b) { this.r = r; this.g = g; this.b = b; }
         public static Color white { get { return new Color(1f, 1f, 1f); } }
     }
 
