@@ -114,7 +114,6 @@ namespace UnityEngine
         public Transform transform { get; }
         public bool activeSelf { get; internal set; } = true;
         public bool activeInHierarchy { get { return activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy); } }
-        public GameObject gameObject { get { return this; } }
 
         // Takes this hierarchy out of the scene: a prefab that finds never return.
         internal GameObject AsPrefab()
