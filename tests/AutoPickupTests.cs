@@ -1,4 +1,7 @@
+using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.Loader;
 using System.Text.RegularExpressions;
 using CommandQueue;
 using RoR2;
@@ -124,6 +127,37 @@ namespace Tests
             PickupPickerPanel panel = Object.FindObjectOfType<HUD>().mainContainer.GetComponentInChildren<PickupPickerPanel>();
             Assert.Same(essence, panel.pickerController);
             Assert.Single(QueueManager.mainQueues[ItemTier.Tier1]);
+        }
+
+        // Loads a copy of the plug-in as if CommandQueue were not installed.
+        private class WithoutCommandQueue : AssemblyLoadContext
+        {
+            protected override Assembly Load(AssemblyName name)
+            {
+                if (name.Name == "CommandQueue") throw new FileNotFoundException(name.FullName);
+                return null;
+            }
+        }
+
+        [Fact]
+        public void Gate_LetsTheEssenceOpenWithoutCommandQueue()
+        {
+            Session.StartRun(client: true, enabled: false);
+            System.Type plugin = new WithoutCommandQueue().LoadFromAssemblyPath(typeof(CommandQueueAutoPickup.AutoPickupPlugin).Assembly.Location)
+                .GetType(typeof(CommandQueueAutoPickup.AutoPickupPlugin).FullName);
+            var gate = (On.RoR2.PickupPickerController.hook_OnDisplayBegin)System.Delegate.CreateDelegate(typeof(On.RoR2.PickupPickerController.hook_OnDisplayBegin),
+                plugin.GetMethod("HandleDisplayBeginGate", BindingFlags.NonPublic | BindingFlags.Static));
+            On.RoR2.PickupPickerController.OnDisplayBegin += gate;
+            try
+            {
+                PickupPickerController essence = GameHost.PlaceEssence(ItemTier.Tier1, Beside);
+                LocalUserManager.GetFirstLocalUser().cachedBodyObject.GetComponent<Interactor>().AttemptInteraction(essence.gameObject);
+            }
+            finally
+            {
+                On.RoR2.PickupPickerController.OnDisplayBegin -= gate;
+            }
+            Assert.NotNull(Object.FindObjectOfType<PickupPickerPanel>());
         }
 
         [Fact]

@@ -384,8 +384,14 @@ namespace CommandQueueAutoPickup
         private static void HandleDisplayBeginGate(On.RoR2.PickupPickerController.orig_OnDisplayBegin orig, PickupPickerController self, NetworkUIPromptController nupc, LocalUser localUser, CameraRigController cam)
         {
             // The signature is taken before orig runs, because the comparison is only meaningful
-            // against the state before any downstream hook could pop the queue.
-            string signatureBefore = QueueSignature();
+            // against the state before any downstream hook could pop the queue. Without CommandQueue
+            // the signature can't be read, and orig still runs.
+            string signatureBefore = null;
+            try
+            {
+                signatureBefore = QueueSignature();
+            }
+            catch { }
             Exception fault = null;
             try
             {
