@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Runtime.Loader;
 using System.Text.RegularExpressions;
 using CommandQueue;
+using CommandQueueAutoPickup;
 using RoR2;
 using RoR2.UI;
 using StandIns;
@@ -143,8 +144,8 @@ namespace Tests
         public void Gate_LetsTheEssenceOpenWithoutCommandQueue()
         {
             Session.StartRun(client: true, enabled: false);
-            System.Type plugin = new WithoutCommandQueue().LoadFromAssemblyPath(typeof(CommandQueueAutoPickup.AutoPickupPlugin).Assembly.Location)
-                .GetType(typeof(CommandQueueAutoPickup.AutoPickupPlugin).FullName);
+            System.Type plugin = new WithoutCommandQueue().LoadFromAssemblyPath(typeof(AutoPickupPlugin).Assembly.Location)
+                .GetType(typeof(AutoPickupPlugin).FullName);
             var gate = (On.RoR2.PickupPickerController.hook_OnDisplayBegin)System.Delegate.CreateDelegate(typeof(On.RoR2.PickupPickerController.hook_OnDisplayBegin),
                 plugin.GetMethod("HandleDisplayBeginGate", BindingFlags.NonPublic | BindingFlags.Static));
             On.RoR2.PickupPickerController.OnDisplayBegin += gate;
