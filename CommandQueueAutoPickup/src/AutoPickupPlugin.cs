@@ -44,7 +44,7 @@ namespace CommandQueueAutoPickup
         // Items submitted through the classic path; once the drop appears nearby it is picked up via
         // interactor.AttemptInteraction. Entries expire after PENDING_GRAB_TIMEOUT_SECONDS.
         private static readonly List<PendingGrab> s_pendingGrabs = new List<PendingGrab>();
-        // Cubes already claimed by a pending grab, so two grabs never race on the same drop.
+        // Drops already claimed by a pending grab, so two grabs never race on the same drop.
         private static readonly HashSet<GameObject> s_claimedPickups = new HashSet<GameObject>();
         // Pending-grab expiry in seconds (submitted but the drop never appeared in range).
         private const float PENDING_GRAB_TIMEOUT_SECONDS = 10f;
@@ -1197,13 +1197,13 @@ namespace CommandQueueAutoPickup
         /// FindInteractor looks on the object itself, then on the master's body and its children,
         /// then on the object's own children.
         /// </summary>
-        private static Interactor FindInteractor(GameObject masterGo)
+        private static Interactor FindInteractor(GameObject playerObject)
         {
             try
             {
-                Interactor interactor = masterGo.GetComponent<Interactor>();
+                Interactor interactor = playerObject.GetComponent<Interactor>();
                 if (interactor != null) return interactor;
-                CharacterMaster master = masterGo.GetComponent<CharacterMaster>();
+                CharacterMaster master = playerObject.GetComponent<CharacterMaster>();
                 CharacterBody body = master != null ? master.GetBody() : null;
                 if (body != null)
                 {
@@ -1212,7 +1212,7 @@ namespace CommandQueueAutoPickup
                     interactor = body.GetComponentInChildren<Interactor>();
                     if (interactor != null) return interactor;
                 }
-                return masterGo.GetComponentInChildren<Interactor>();
+                return playerObject.GetComponentInChildren<Interactor>();
             }
             catch
             {
@@ -1224,7 +1224,7 @@ namespace CommandQueueAutoPickup
         // Pending ground-item grabs
         // ---------------------------------------------------------------------
 
-        private static void TryGrabPending(RoR2.Interactor interactor)
+        private static void TryGrabPending(Interactor interactor)
         {
             if (interactor == null || interactor.gameObject == null) return;
             float now = Time.realtimeSinceStartup;
@@ -1240,13 +1240,13 @@ namespace CommandQueueAutoPickup
             }
             if (s_pendingGrabs.Count == 0) return;
 
-            GenericPickupController[] cubes;
+            GenericPickupController[] drops;
             try
             {
-                cubes = UnityEngine.Object.FindObjectsOfType<GenericPickupController>();
+                drops = UnityEngine.Object.FindObjectsOfType<GenericPickupController>();
             }
             catch { return; }
-            if (cubes.Length == 0) return;
+            if (drops.Length == 0) return;
 
             // Iteration runs backwards because successful grabs remove entries at i while the loop
             // is running.
@@ -1255,23 +1255,23 @@ namespace CommandQueueAutoPickup
                 PickupIndex wanted = s_pendingGrabs[i].index;
                 GenericPickupController drop = null;
                 float bestDistance = float.MaxValue;
-                foreach (GenericPickupController kid in cubes)
+                foreach (GenericPickupController candidate in drops)
                 {
-                    if (kid == null || !kid.gameObject.activeInHierarchy || s_claimedPickups.Contains(kid.gameObject)) continue;
-                    if (kid.pickupIndex != wanted) continue;
+                    if (candidate == null || !candidate.gameObject.activeInHierarchy || s_claimedPickups.Contains(candidate.gameObject)) continue;
+                    if (candidate.pickupIndex != wanted) continue;
                     bool available = false;
                     try
                     {
-                        available = kid.GetInteractability(interactor) == Interactability.Available;
+                        available = candidate.GetInteractability(interactor) == Interactability.Available;
                     }
                     catch { }
                     if (!available) continue;
-                    float d = Vector3.Distance(interactor.transform.position, kid.transform.position);
+                    float d = Vector3.Distance(interactor.transform.position, candidate.transform.position);
                     // For each pending grab, the nearest unclaimed and available drop with the
                     // wanted index is chosen.
                     if (d >= bestDistance) continue;
                     bestDistance = d;
-                    drop = kid;
+                    drop = candidate;
                 }
                 if (drop == null || drop.gameObject == null) continue;
                 // The drop is claimed and the entry removed before interacting, so a later grab
