@@ -19,7 +19,7 @@ using UnityEngine.UI;
 
 namespace CommandQueueAutoPickup
 {
-    [BepInPlugin("com.wellelix.commandqueue-autopickup", "CommandQueue.AutoPickup", "1.5.0")]
+    [BepInPlugin("com.wellelix.commandqueue-autopickup", "CommandQueue.AutoPickup", VERSION)]
     [BepInDependency("com.queueauthor.commandqueue", BepInDependency.DependencyFlags.SoftDependency)]
     public class AutoPickupPlugin : BaseUnityPlugin
     {
@@ -77,7 +77,7 @@ namespace CommandQueueAutoPickup
                 "While enabled: command essences («эссенция управления») you stand next to are picked up automatically when the queue for their tier has items");
             s_rangeBonus = Config.Bind("AutoPickup", "RangeBonus", 0f,
                 "Extra range added on top of the normal interact distance, in meters (0 = exactly like pressing E)");
-            LogInfo("Loaded v1.5.0");
+            LogInfo("Loaded v" + VERSION);
         }
 
         public void OnEnable()
