@@ -236,9 +236,9 @@ namespace CommandQueueNewGameFix
                         continue;
                     }
 
-                    int fixed_ = RepairAllIcons();
-                    totalFixed += fixed_;
-                    if (fixed_ == 0)
+                    int fixedCount = RepairAllIcons();
+                    totalFixed += fixedCount;
+                    if (fixedCount == 0)
                     {
                         // The pass ends on the 31st frame in a row with no assignment.
                         if (++idleFrames > 30) break;
@@ -263,7 +263,7 @@ namespace CommandQueueNewGameFix
         // buttons of one item tier.
         private int RepairAllIcons()
         {
-            int fixed_ = 0;
+            int fixedCount = 0;
             foreach (Transform tierObj in s_container)
             {
                 if (!tierObj.name.EndsWith("QueueContainer")) continue;
@@ -342,10 +342,10 @@ namespace CommandQueueNewGameFix
                     if (img == null || img.sprite != null) continue;
 
                     PickupDef pickupDef = PickupCatalog.GetPickupDef(options[i]);
-                    if (RepairOneButton(img, pickupDef)) fixed_++;
+                    if (RepairOneButton(img, pickupDef)) fixedCount++;
                 }
             }
-            return fixed_;
+            return fixedCount;
         }
 
         // The slot icon is the "Icon" child registered in the button's ChildLocator.
