@@ -435,9 +435,8 @@ namespace CommandQueueNewGameFix
                 return ItemCatalog.allItems
                     .Select(ItemCatalog.GetItemDef)
                     .Where(itemDef => itemDef != null && itemDef.tier == tier)
-                    .Select(itemDef => new { itemDef, pickupIndex = PickupCatalog.FindPickupIndex(itemDef.itemIndex) })
-                    .Where(b => b.pickupIndex != PickupIndex.none)
-                    .Select(b => b.pickupIndex)
+                    .Select(itemDef => PickupCatalog.FindPickupIndex(itemDef.itemIndex))
+                    .Where(pickupIndex => pickupIndex != PickupIndex.none)
                     .ToArray();
             }
             catch (Exception ex)
