@@ -227,8 +227,8 @@ namespace CommandQueueAutoPickup
         }
 
         /// <summary>
-        /// SnapshotQueues always returns one entry per tier in ALL_TIERS order, even when the
-        /// queues are null or unreadable, in which case count is 0 and head is PickupIndex.none.
+        /// SnapshotQueues returns one entry per tier in ALL_TIERS order, or an empty list when the
+        /// queues are null. A tier that can't be read gets count 0 and head PickupIndex.none.
         /// </summary>
         private static List<LiveTierInfo> SnapshotQueues(IDictionary queues)
         {

@@ -164,8 +164,8 @@ namespace CommandQueueNewGameFix
             // The HUD only exists in runs; give up after 120 attempts one second apart.
             int attempts = 0;
             // Each missing HUD costs one second, so the wait is about 120 seconds at most. A HUD
-            // cached from an earlier run ends the loop at once, even if that HUD has since been
-            // destroyed.
+            // cached from an earlier run that has since been destroyed counts as missing, so the
+            // loop looks for the new one.
             while (!s_hud && attempts++ < 120)
             {
                 HUD found = FindObjectOfType<HUD>();
